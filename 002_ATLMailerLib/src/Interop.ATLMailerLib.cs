@@ -1,0 +1,165 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+namespace ATLMailerLib
+{
+    [ComVisible(false)]
+    public delegate void _ICoMailerEvents_OnSendEventHandler();
+
+    #region Event proxies for ATLMailerLib._ICoMailerEvents_Event
+    
+    [ClassInterface(ClassInterfaceType.None)]
+    [TypeLibType(TypeLibTypeFlags.FHidden)]
+    public sealed class _ICoMailerEvents_SinkHelper : _ICoMailerEvents
+    {
+        public _ICoMailerEvents_OnSendEventHandler m_OnSendDelegate;
+        public int m_dwCookie;
+
+        public void OnSend()
+        {
+            // This check covers a sink that has been advised but has no delegate assigned yet.
+            if (m_OnSendDelegate != null) m_OnSendDelegate();
+        }
+
+        internal _ICoMailerEvents_SinkHelper()
+        {
+            m_dwCookie = 0;
+            m_OnSendDelegate = null;
+        }
+    }
+
+    internal sealed partial class _ICoMailerEvents_EventProvider : _ICoMailerEvents_Event, IDisposable
+    {
+        System.Runtime.InteropServices.ComTypes.IConnectionPointContainer  m_ConnectionPointContainer;
+        System.Collections.ArrayList   m_aEventSinkHelpers;
+        System.Runtime.InteropServices.ComTypes.IConnectionPoint m_ConnectionPoint;
+
+        void Init()
+        {
+            System.Runtime.InteropServices.ComTypes.IConnectionPoint tempConnectionPoint = null;
+            Guid tmpGuid = new Guid(new byte[]{0x78, 0x87, 0xD0, 0x52, 0xBC, 0x2D, 0xC2, 0x4D, 0x8E, 0xE8, 0x44, 0x6D, 0xD1, 0x0C, 0x84, 0x2D});
+            m_ConnectionPointContainer.FindConnectionPoint(ref tmpGuid, out tempConnectionPoint);
+            m_ConnectionPoint = (System.Runtime.InteropServices.ComTypes.IConnectionPoint) tempConnectionPoint;
+            m_aEventSinkHelpers = new System.Collections.ArrayList();
+        }
+
+        public void add_OnSend(_ICoMailerEvents_OnSendEventHandler handler)
+        {
+            lock(this)
+            {
+                // Init runs on the first subscription and again after the last one has been
+                // removed.
+                if (m_ConnectionPoint == null) Init();
+                _ICoMailerEvents_SinkHelper newSink = new _ICoMailerEvents_SinkHelper();
+                int newCookie = 0;
+                // Advise runs before the delegate is set, so a send arriving in between finds it
+                // null. If Advise throws, nothing has been added to the list.
+                m_ConnectionPoint.Advise(newSink, out newCookie);
+                newSink.m_dwCookie = newCookie;
+                newSink.m_OnSendDelegate = handler;
+                m_aEventSinkHelpers.Add(newSink);
+            }
+        }
+
+        public void remove_OnSend(_ICoMailerEvents_OnSendEventHandler handler)
+        {
+            lock(this)
+            {
+                // Removing a handler before any add, or after the last removal, does nothing.
+                if (m_aEventSinkHelpers == null) return;
+                int count = m_aEventSinkHelpers.Count;
+                for (int index = 0; index < count; index++)
+                {
+                    _ICoMailerEvents_SinkHelper sinkHelper = (_ICoMailerEvents_SinkHelper) m_aEventSinkHelpers[index];
+                    // Delegate Equals matches on the same target and method, not only on the same
+                    // instance.
+                    if ((sinkHelper.m_OnSendDelegate != null) && sinkHelper.m_OnSendDelegate.Equals(handler))
+                    {
+                        m_aEventSinkHelpers.RemoveAt(index);
+                        m_ConnectionPoint.Unadvise(sinkHelper.m_dwCookie);
+                        // Only the count taken before removal is checked, so this runs when the
+                        // sink just removed was the last one. The connection point is released and
+                        // both fields are nulled, so the next add_OnSend calls Init again.
+                        if (count == 1)
+                        {
+                            System.Runtime.InteropServices.Marshal.ReleaseComObject(m_ConnectionPoint);
+                            m_ConnectionPoint = null;
+                            m_aEventSinkHelpers = null;
+                        }
+                        // Stop after the first match. RemoveAt has shifted the later entries and
+                        // made count stale, so adding the same handler twice needs two removals.
+                        break;
+                    }
+                }
+            }
+        }
+    
+        public _ICoMailerEvents_EventProvider(object pContainer)
+        {
+            m_ConnectionPointContainer = (System.Runtime.InteropServices.ComTypes.IConnectionPointContainer)pContainer;
+        }
+        
+        public void Dispose()
+        {
+            Finalize();
+            GC.SuppressFinalize(this);
+        }
+    }
+    
+    #endregion
+
+    [ComImport]
+    [Guid("96AFD0DF-F850-4FB3-873B-B097C88B4EC9")]
+    [TypeLibType(TypeLibTypeFlags.FDispatchable | TypeLibTypeFlags.FNonExtensible | TypeLibTypeFlags.FDual)]
+    public interface ICoMailer
+    {
+        [DispId(8)]
+        void Send();
+        [DispId(12)]
+        void Free();
+        [DispId(13)]
+        void AddRecipient([In][MarshalAs(UnmanagedType.BStr)] string Val);
+        [DispId(14)]
+        void RemoveAllRecipients();
+    }
+
+    [ComImport]
+    [TypeLibType(TypeLibTypeFlags.FDispatchable)]
+    [Guid("52D08778-2DBC-4DC2-8EE8-446DD10C842D")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    public interface _ICoMailerEvents
+    {
+        [DispId(1)]
+        void OnSend();
+    }
+
+    /// <summary>
+    /// The source interface names are separated by a null character, and the list ends with two of
+    /// them.
+    /// </summary>
+    [ComSourceInterfaces("ATLMailerLib._ICoMailerEvents\0\0")]
+    [ClassInterface(ClassInterfaceType.None)]
+    [TypeLibType(TypeLibTypeFlags.FCanCreate)]
+    [Guid("C0E40B81-14C0-4632-8691-E3A3C173F9F1")]
+    [ComImport]
+    public class CoMailerClass : ICoMailer, CoMailer, _ICoMailerEvents_Event
+    {
+        /// <summary>
+        /// These DispIds must stay equal to the ones on ICoMailer.
+        /// </summary>
+        [DispId(8)]
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public virtual extern void Send();
+        [DispId(12)]
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public virtual extern void Free();
+        [DispId(13)]
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public virtual extern void AddRecipient([In][MarshalAs(UnmanagedType.BStr)] string Val);
+        [DispId(14)]
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        public virtual extern void RemoveAllRecipients();
+    }
+
+}

@@ -1,0 +1,16 @@
+namespace ICSharpCode.SharpZipLib.Zip.Compression
+{
+	/// <summary>
+	/// This class stores the pending output of the Deflater.
+	/// </summary>
+    public class DeflaterPending : PendingBuffer
+    {
+        /// <summary>
+        /// Construct instance with default values
+        /// </summary>
+        public DeflaterPending()
+            : base(DeflaterConstants.PENDING_BUF_SIZE)
+        {
+        }
+    }
+}
