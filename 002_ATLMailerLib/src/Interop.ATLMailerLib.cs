@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Mail;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
@@ -114,6 +117,20 @@ namespace ATLMailerLib
     [TypeLibType(TypeLibTypeFlags.FDispatchable | TypeLibTypeFlags.FNonExtensible | TypeLibTypeFlags.FDual)]
     public interface ICoMailer
     {
+        [DispId(1)]
+        string From { [return: MarshalAs(UnmanagedType.BStr)] get; [param: In, MarshalAs(UnmanagedType.BStr)] set; }
+        [DispId(2)]
+        string SMTPServer { [return: MarshalAs(UnmanagedType.BStr)] get; [param: In, MarshalAs(UnmanagedType.BStr)] set; }
+        [DispId(3)]
+        int SMTPPort { get; [param: In] set; }
+        [DispId(4)]
+        string UserLogin { [return: MarshalAs(UnmanagedType.BStr)] get; [param: In, MarshalAs(UnmanagedType.BStr)] set; }
+        [DispId(5)]
+        string UserPassword { [return: MarshalAs(UnmanagedType.BStr)] get; [param: In, MarshalAs(UnmanagedType.BStr)] set; }
+        [DispId(6)]
+        string Subject { [return: MarshalAs(UnmanagedType.BStr)] get; [param: In, MarshalAs(UnmanagedType.BStr)] set; }
+        [DispId(7)]
+        string MessageText { [return: MarshalAs(UnmanagedType.BStr)] get; [param: In, MarshalAs(UnmanagedType.BStr)] set; }
         [DispId(8)]
         void Send();
         [DispId(12)]
@@ -134,6 +151,21 @@ namespace ATLMailerLib
         void OnSend();
     }
 
+    [ComImport]
+    [Guid("96AFD0DF-F850-4FB3-873B-B097C88B4EC9")]
+    [CoClass(typeof(CoMailerClass))]
+    public interface CoMailer : ICoMailer, _ICoMailerEvents_Event
+    {
+    }
+
+    [ComEventInterface(typeof(_ICoMailerEvents), typeof(_ICoMailerEvents_EventProvider))]
+    [TypeLibType(TypeLibTypeFlags.FHidden)]
+    [ComVisible(false)]
+    public interface _ICoMailerEvents_Event
+    {
+        event _ICoMailerEvents_OnSendEventHandler OnSend;
+    }
+
     /// <summary>
     /// The source interface names are separated by a null character, and the list ends with two of
     /// them.
@@ -142,24 +174,70 @@ namespace ATLMailerLib
     [ClassInterface(ClassInterfaceType.None)]
     [TypeLibType(TypeLibTypeFlags.FCanCreate)]
     [Guid("C0E40B81-14C0-4632-8691-E3A3C173F9F1")]
-    [ComImport]
     public class CoMailerClass : ICoMailer, CoMailer, _ICoMailerEvents_Event
     {
+        private List<string> m_recipients = new List<string>();
+
         /// <summary>
         /// These DispIds must stay equal to the ones on ICoMailer.
         /// </summary>
+        [DispId(1)]
+        public virtual string From { get; set; }
+        [DispId(2)]
+        public virtual string SMTPServer { get; set; }
+        [DispId(3)]
+        public virtual int SMTPPort { get; set; }
+        [DispId(4)]
+        public virtual string UserLogin { get; set; }
+        [DispId(5)]
+        public virtual string UserPassword { get; set; }
+        [DispId(6)]
+        public virtual string Subject { get; set; }
+        [DispId(7)]
+        public virtual string MessageText { get; set; }
+
+        public virtual event _ICoMailerEvents_OnSendEventHandler OnSend;
+
+        /// <summary>
+        /// Sends MessageText as plain text to the recipients added; throws when the server refuses.
+        /// </summary>
         [DispId(8)]
-        [MethodImpl(MethodImplOptions.InternalCall)]
-        public virtual extern void Send();
+        public virtual void Send()
+        {
+            using (MailMessage message = new MailMessage())
+            using (SmtpClient client = new SmtpClient(SMTPServer, SMTPPort))
+            {
+                message.From = new MailAddress(From);
+                foreach (string recipient in m_recipients)
+                {
+                    message.To.Add(recipient);
+                }
+                message.Subject = Subject;
+                message.Body = MessageText;
+                // Without a login the server is used anonymously.
+                if (!String.IsNullOrEmpty(UserLogin))
+                {
+                    client.Credentials = new NetworkCredential(UserLogin, UserPassword);
+                }
+                client.Send(message);
+            }
+            if (OnSend != null) OnSend();
+        }
         [DispId(12)]
-        [MethodImpl(MethodImplOptions.InternalCall)]
-        public virtual extern void Free();
+        public virtual void Free()
+        {
+            m_recipients.Clear();
+        }
         [DispId(13)]
-        [MethodImpl(MethodImplOptions.InternalCall)]
-        public virtual extern void AddRecipient([In][MarshalAs(UnmanagedType.BStr)] string Val);
+        public virtual void AddRecipient([In][MarshalAs(UnmanagedType.BStr)] string Val)
+        {
+            m_recipients.Add(Val);
+        }
         [DispId(14)]
-        [MethodImpl(MethodImplOptions.InternalCall)]
-        public virtual extern void RemoveAllRecipients();
+        public virtual void RemoveAllRecipients()
+        {
+            m_recipients.Clear();
+        }
     }
 
 }

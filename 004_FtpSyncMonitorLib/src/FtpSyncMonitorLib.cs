@@ -1,5 +1,6 @@
 namespace FtpSyncMonitorLib {
     using System;
+    using System.IO;
     using System.Reflection;
     using System.Runtime.InteropServices;
     using System.Runtime.InteropServices.ComTypes;
@@ -134,27 +135,57 @@ namespace FtpSyncMonitorLib {
     /// ComSourceInterfaces takes a list of names ending in a double null. The runtime binds the
     /// OnLog and OnPos events below to that interface.
     /// </summary>
-    [ComImport, Guid("CE4016D2-4F00-45EA-8F99-54ADD99DA3F0"), ClassInterface(ClassInterfaceType.None), TypeLibType(TypeLibTypeFlags.FCanCreate), ComSourceInterfaces("FtpSyncMonitorLib._ICoMonitorEvents\0\0")]
+    [Guid("CE4016D2-4F00-45EA-8F99-54ADD99DA3F0"), ClassInterface(ClassInterfaceType.None), TypeLibType(TypeLibTypeFlags.FCanCreate), ComSourceInterfaces("FtpSyncMonitorLib._ICoMonitorEvents\0\0")]
     public class CoMonitorClass : ICoMonitor, CoMonitor, _ICoMonitorEvents_Event {
+        // Stands in for the one object that the separate monitor program served (that program is
+        // not part of this project). As with that object, every CoMonitorClass on the machine
+        // shares one state, kept in FtpSyncMonitor.mode, .msg and .log in the temp folder. Writing
+        // FTPSYNC_WORK's number (2) into FtpSyncMonitor.mode stands in for "synchronize now".
+        private static readonly string m_modeFile = Path.Combine(Path.GetTempPath(), "FtpSyncMonitor.mode");
+        private static readonly string m_msgFile = Path.Combine(Path.GetTempPath(), "FtpSyncMonitor.msg");
+        private static readonly string m_logFile = Path.Combine(Path.GetTempPath(), "FtpSyncMonitor.log");
+
         /// <summary>
         /// These DispIds must equal those in ICoMonitor, because late-bound calls dispatch by
         /// number.
         /// </summary>
         [DispId(1)]
-        public virtual extern void SetMsg([In, MarshalAs(UnmanagedType.BStr)] string msg);
+        public virtual void SetMsg([In, MarshalAs(UnmanagedType.BStr)] string msg) {
+            File.WriteAllText(m_msgFile, msg);
+        }
         [DispId(2)]
-        public virtual extern void SetMode([In] FTPSYNC mode);
+        public virtual void SetMode([In] FTPSYNC mode) {
+            File.WriteAllText(m_modeFile, ((int)mode).ToString());
+        }
+        /// <summary>
+        /// Appends "time mode message" to FtpSyncMonitor.log and raises OnLog.
+        /// </summary>
         [DispId(3)]
-        public virtual extern void Log();
+        public virtual void Log() {
+            string msg = GetMsg();
+            FTPSYNC mode = GetMode();
+            File.AppendAllText(m_logFile, String.Format("{0:yyyy-MM-dd HH:mm:ss} {1} {2}{3}", DateTime.Now, mode, msg, Environment.NewLine));
+            if (OnLog != null) OnLog(msg, mode);
+        }
         [DispId(4)]
         [return: MarshalAs(UnmanagedType.BStr)]
-        public virtual extern string GetMsg();
+        public virtual string GetMsg() {
+            return File.Exists(m_msgFile) ? File.ReadAllText(m_msgFile) : "";
+        }
+        /// <summary>
+        /// FTPSYNC_IDLE until a mode has been written.
+        /// </summary>
         [DispId(5)]
-        public virtual extern FTPSYNC GetMode();
+        public virtual FTPSYNC GetMode() {
+            if (!File.Exists(m_modeFile)) return FTPSYNC.FTPSYNC_IDLE;
+            return (FTPSYNC) Int32.Parse(File.ReadAllText(m_modeFile).Trim());
+        }
         [DispId(6)]
-        public virtual extern void SetPos([In] Int16 pos);
-        public virtual extern event _ICoMonitorEvents_OnLogEventHandler OnLog;
-        public virtual extern event _ICoMonitorEvents_OnPosEventHandler OnPos;
+        public virtual void SetPos([In] Int16 pos) {
+            if (OnPos != null) OnPos(pos);
+        }
+        public virtual event _ICoMonitorEvents_OnLogEventHandler OnLog;
+        public virtual event _ICoMonitorEvents_OnPosEventHandler OnPos;
     }
 
     [Guid("137758EE-A019-45E8-8E9E-483E333A9FF6")]
@@ -162,6 +193,8 @@ namespace FtpSyncMonitorLib {
         FTPSYNC_STOP = 0,
         FTPSYNC_IDLE = 1,
         FTPSYNC_WORK = 2,
+        FTPSYNC_TITLE = 3,
+        FTPSYNC_REPORT = 4,
     }
 
     [ComImport, Guid("3CFE9752-77EE-421C-98EF-7875F7B2E564"), TypeLibType(TypeLibTypeFlags.FDual | TypeLibTypeFlags.FNonExtensible | TypeLibTypeFlags.FDispatchable)]
@@ -179,6 +212,16 @@ namespace FtpSyncMonitorLib {
         FTPSYNC GetMode();
         [DispId(6)]
         void SetPos([In] Int16 pos);
+    }
+
+    [ComImport, Guid("3CFE9752-77EE-421C-98EF-7875F7B2E564"), CoClass(typeof(CoMonitorClass))]
+    public interface CoMonitor : ICoMonitor, _ICoMonitorEvents_Event {
+    }
+
+    [ComEventInterface(typeof(_ICoMonitorEvents), typeof(_ICoMonitorEvents_EventProvider)), TypeLibType(TypeLibTypeFlags.FHidden), ComVisible(false)]
+    public interface _ICoMonitorEvents_Event {
+        event _ICoMonitorEvents_OnLogEventHandler OnLog;
+        event _ICoMonitorEvents_OnPosEventHandler OnPos;
     }
 
     /// <summary>

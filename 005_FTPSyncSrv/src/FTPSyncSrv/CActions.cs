@@ -230,7 +230,6 @@ namespace FTPSyncSrv
                 if (item.Obsolete || item.ObsoleteFTP)
                 {
                     // handled elsewhere
-                    Marshal.ReleaseComObject(item);
                     continue;
                 }
 
@@ -242,10 +241,6 @@ namespace FTPSyncSrv
                 {
                     ProcessFileItem(item);
                 }
-
-                // Each CoItem obtained from the resolver is released exactly once, on every path
-                // through the loop body.
-                Marshal.ReleaseComObject(item);
 
                 // A stop request is honoured only between items and only in the transfer pass; the
                 // obsolete pass always runs over every item.
@@ -267,7 +262,6 @@ namespace FTPSyncSrv
                 if (!item.Obsolete && !item.ObsoleteFTP)
                 {
                     // handled elsewhere
-                    Marshal.ReleaseComObject(item);
                     continue;
                 }
 
@@ -279,8 +273,6 @@ namespace FTPSyncSrv
                 {
                     ProcessFileItem(item);
                 }
-
-                Marshal.ReleaseComObject(item);
             }
         }
 

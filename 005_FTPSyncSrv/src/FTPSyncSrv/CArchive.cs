@@ -90,7 +90,7 @@ namespace FTPSyncSrv
 					// "Data\Docs" while the current directory is "C:\". The directory is
 					// process-wide, so it is restored after each folder.
 					string driveName = Path.GetPathRoot(folderName);
-					string dirName = folderName.Replace(driveName, "");
+					string dirName = folderName.Substring(driveName.Length);
 					string dirSave = Directory.GetCurrentDirectory();
 
 					Directory.SetCurrentDirectory(driveName);
@@ -98,8 +98,6 @@ namespace FTPSyncSrv
 					Directory.SetCurrentDirectory(dirSave);
 				}
 				zip.CloseZip();
-
-				Marshal.ReleaseComObject(zip);
 			}
 			catch(Exception ex)
 			{
@@ -115,8 +113,6 @@ namespace FTPSyncSrv
 			{
 				ZipLib.CoZip zip = new ZipLib.CoZipClass();
 				zip.Unzip(archivePath, destFolderPath);
-
-				Marshal.ReleaseComObject(zip);
 
 				if (removeArchive)
 				{
@@ -141,9 +137,6 @@ namespace FTPSyncSrv
 				crypt.Encrypt(archivePath, destPath);
 				// The source is deleted only after Encrypt returns; a failure leaves it in place.
 				File.Delete(archivePath);
-
-				Marshal.ReleaseComObject(crypt);
-
 			}
 			catch(Exception ex)
 			{
@@ -164,8 +157,6 @@ namespace FTPSyncSrv
 				crypt.Decrypt(srcPath, destPath);
 				// The encrypted source is deleted only after decryption succeeds.
 				File.Delete(srcPath);
-
-				Marshal.ReleaseComObject(crypt);
 			}
 			catch(Exception ex)
 			{

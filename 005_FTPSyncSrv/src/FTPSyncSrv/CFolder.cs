@@ -1,6 +1,6 @@
 using System;
 
-using FolderSyncLib;
+using foldersyncLib;
 using System.Runtime.CompilerServices;
 
 using FtpSyncMonitorLib;

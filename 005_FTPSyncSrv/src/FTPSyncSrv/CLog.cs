@@ -361,7 +361,6 @@ namespace FTPSyncSrv
 				p = dcMail.GetRecipient(j);
 				clMail.AddRecipient(p);
 			}
-			Marshal.ReleaseComObject(dcMail);
 
 			clMail.MessageText = m_mailMsg.ToString();
 			// The buffer is cleared before sending. Text is lost if the send fails or there are no
@@ -383,12 +382,10 @@ namespace FTPSyncSrv
 			{
 				if (m_mail != null) 
 				{
-					Marshal.ReleaseComObject(m_mail);
 					m_mail = null;
 				}
 				if (m_log != null) 
 				{
-					Marshal.ReleaseComObject(m_log);
 					m_log = null;
 				}
 

@@ -186,19 +186,16 @@ namespace FTPSyncSrv
 				
 				if (m_doc != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(m_doc);
 					m_doc = null;
 				}
 
 				if (m_mail != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(m_mail);
 					m_mail = null;
 				}
 				if (m_resolver != null)
 				{
 
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(m_resolver);
 					m_resolver = null;
 				}
 				
@@ -272,13 +269,13 @@ namespace FTPSyncSrv
 				CMonitor monitor = new CMonitor();
 				monitor.Open();
 				string msg = "Service started.";
-				ShowMonitorMsg(monitor, msg, FtpSyncMonitorLib.FTPSYNC.STOP_SYNCH);
+				ShowMonitorMsg(monitor, msg, FtpSyncMonitorLib.FTPSYNC.FTPSYNC_IDLE);
 				if (m_resolver.Trial)
 				{
 					msg = "Trial period expired. All synchronization tasks will be ignored.";
-					ShowMonitorMsg(monitor, msg, FtpSyncMonitorLib.FTPSYNC.STOP_SYNCH);
+					ShowMonitorMsg(monitor, msg, FtpSyncMonitorLib.FTPSYNC.FTPSYNC_IDLE);
 					msg = "Please visit www.product-site.example to register this software.";
-					ShowMonitorMsg(monitor, msg, FtpSyncMonitorLib.FTPSYNC.STOP_SYNCH);
+					ShowMonitorMsg(monitor, msg, FtpSyncMonitorLib.FTPSYNC.FTPSYNC_IDLE);
 				}
 				monitor.Close();
 				monitor = null;
@@ -399,9 +396,6 @@ namespace FTPSyncSrv
 						bRun = true;
 						ExtractArchive(clPro);
 					}
-
-					// free clPro
-					Marshal.ReleaseComObject(clPro);
 				}
 			}
 
@@ -481,7 +475,6 @@ namespace FTPSyncSrv
 				{
 					CfgLib.CoMaskItem mask = profile.GetExcludeMask((short)i);
 					arch.AddMask(mask.Mask);
-					Marshal.ReleaseComObject(mask);
 				}
 
 				// create the archive
@@ -623,7 +616,7 @@ namespace FTPSyncSrv
 		}
 
 		/// <summary>
-		/// The matching server is returned unreleased; the caller owns it and releases it.
+		/// Returns the server whose Host is the name.
 		/// </summary>
 		private CfgLib.CoServer FindServerByName(string name)
 		{
@@ -634,7 +627,6 @@ namespace FTPSyncSrv
 				string strSrvHost = srv.Host;
 				if (strSrvHost == name)
 					break;
-				Marshal.ReleaseComObject(srv);
 			}
 			return srv;
 		}
@@ -664,7 +656,6 @@ namespace FTPSyncSrv
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(clSrv);
 				clSrv = null;
 			}
 			
@@ -716,7 +707,6 @@ namespace FTPSyncSrv
 					{
 						CfgLib.CoMaskItem mask = clPro.GetExcludeMask(i);
 						m_resolver.AddMask(mask);
-						Marshal.ReleaseComObject(mask);
 					}
 
 				// load resolver parameters
@@ -788,7 +778,7 @@ namespace FTPSyncSrv
 				CMonitor monitor = new CMonitor();
 				monitor.Open();
 				string strMsg = String.Format(@"{0}", "Start synchronization: " + strProfileName);
-				ShowMonitorMsg(monitor, strMsg, FtpSyncMonitorLib.FTPSYNC.SYNCHING);
+				ShowMonitorMsg(monitor, strMsg, FtpSyncMonitorLib.FTPSYNC.FTPSYNC_WORK);
 				monitor.Close();
 				monitor = null;
 			}
@@ -802,7 +792,7 @@ namespace FTPSyncSrv
 				CMonitor monitor = new CMonitor();
 				monitor.Open();
 				string strMsg = "Synchronization completed.";
-				ShowMonitorMsg(monitor, strMsg, FtpSyncMonitorLib.FTPSYNC.STOP_SYNCH);
+				ShowMonitorMsg(monitor, strMsg, FtpSyncMonitorLib.FTPSYNC.FTPSYNC_IDLE);
 				monitor.Close();
 				monitor = null;
 			}
@@ -815,7 +805,7 @@ namespace FTPSyncSrv
 			{
 				CMonitor monitor = new CMonitor();
 				monitor.Open();
-				ShowMonitorMsg(monitor, "Service stopped.", FtpSyncMonitorLib.FTPSYNC.SERVICE_STOPPED);
+				ShowMonitorMsg(monitor, "Service stopped.", FtpSyncMonitorLib.FTPSYNC.FTPSYNC_STOP);
 				monitor.Close();
 				monitor = null;
 			}

@@ -21,6 +21,9 @@ namespace FTPSyncSrv
 		// Писатель FTP лога
 		private StreamWriter m_ftpLogWriter;
 
+		// The FTP log, relative to the install folder that InitObjects made current
+		private const string FTP_LOG_FILE_NAME = "ftp.log";
+
 		
 		/// <summary>
 		/// Конструктор
@@ -85,6 +88,48 @@ namespace FTPSyncSrv
 		protected void OnLog(string logEntry)
 		{
 			Write(logEntry);
+		}
+
+
+		/// <summary>
+		/// Creates the FTP object with its dialogue going to OnLog and, with the FTP log on, opens
+		/// ftp.log in the install folder after rotating it; false, with the error logged, on failure.
+		/// </summary>
+		public bool CreateFtpObject()
+		{
+			try
+			{
+				m_ftp = new FTPSLib.CoFTPSClass();
+				m_ftp.Log += new _ICoSimpleEvents_LogEventHandler(OnLog);
+				if (m_ftpLog)
+				{
+					LogRotation(FTP_LOG_FILE_NAME);
+					m_ftpLogWriter = new StreamWriter(FTP_LOG_FILE_NAME, true);
+				}
+			}
+			catch(Exception ex)
+			{
+				m_log.WriteLine(ex.Message, CMsgType.ReportErrors);
+				return false;
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// Closes the FTP log and lets the FTP object go.
+		/// </summary>
+		public void FreeFtpObject()
+		{
+			if (m_ftpLogWriter != null)
+			{
+				m_ftpLogWriter.Close();
+				m_ftpLogWriter = null;
+			}
+			if (m_ftp != null)
+			{
+				m_ftp.Log -= new _ICoSimpleEvents_LogEventHandler(OnLog);
+				m_ftp = null;
+			}
 		}
 
 
