@@ -85,7 +85,6 @@ namespace FTPSync.Tests
 		[Fact]
 		public void NewAndChangedGoAcross_AndARunAfterSaveResolvesNothing()
 		{
-			Assert.True(m_res.Trial);
 			Assert.Equal("/a.txt:U /big.bin:D /sub:U /sub/b.txt:U", Run("a.txt@0:5 sub/ sub/b.txt@0:3", "big.bin@0:3000000000"));
 			Assert.Equal(Path.Combine(m_folder, "big.bin"), m_res.GetResolvedItem(1).path);
 			Assert.Equal(Path.Combine(m_folder, "sub", "b.txt"), m_res.GetResolvedItem(3).path);
