@@ -23,15 +23,15 @@ namespace FTPSync.Tests
 			return ftp;
 		}
 
-		// name -> {name, length, dir, filetime}, read as FileData does
-		static Dictionary<string, string[]> List(CoFTPS ftp)
+		// name -> the entry as the service's FileData reads it
+		static Dictionary<string, FTPSyncSrv.FileData> List(CoFTPS ftp)
 		{
-			var entries = new Dictionary<string, string[]>();
+			var entries = new Dictionary<string, FTPSyncSrv.FileData>();
 			ftp.list("-a");
 			for (int i = 0; i < ftp.Count; i++)
 			{
-				string[] parts = ftp.GetAt(i).Split(':');
-				entries[parts[0]] = parts;
+				var data = new FTPSyncSrv.FileData(ftp.GetAt(i));
+				entries[data.m_fileName] = data;
 			}
 			return entries;
 		}
@@ -50,10 +50,10 @@ namespace FTPSync.Tests
 
 				var entries = List(ftp);
 				Assert.Equal(2, entries.Count);
-				Assert.Equal("5", entries["a.txt"][1]);
-				Assert.NotEqual("dir", entries["a.txt"][2]);
-				Assert.Equal(Stamp, DateTime.FromFileTimeUtc(long.Parse(entries["a.txt"][3])));
-				Assert.Equal("dir", entries["sub"][2]);
+				Assert.Equal(5, entries["a.txt"].m_length);
+				Assert.False(entries["a.txt"].m_dir);
+				Assert.Equal(Stamp, entries["a.txt"].m_dt);
+				Assert.True(entries["sub"].m_dir);
 				Assert.Contains(log, l => l.Contains("USER " + TestServer.User));
 				Assert.Contains(log, l => l.Contains("230"));
 				Assert.DoesNotContain(log, l => l.StartsWith("Status:"));
@@ -72,7 +72,7 @@ namespace FTPSync.Tests
 
 				ftp.cd("sub");
 				Assert.Equal("/sub", ftp.pwd());
-				Assert.True(List(ftp)["deep"][2] == "dir");
+				Assert.True(List(ftp)["deep"].m_dir);
 				ftp.cd("..");
 				Assert.Equal("/", ftp.pwd());
 				ftp.cd("//sub//deep");
