@@ -91,7 +91,7 @@ namespace FTPSLib
 		/// <summary>
 		/// Unadvises every sink still connected and drops them; called by Dispose.
 		/// </summary>
-		private void Finalize()
+		private void Cleanup()
 		{
 			lock (this)
 			{

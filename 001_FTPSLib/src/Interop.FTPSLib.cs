@@ -201,7 +201,7 @@ namespace FTPSLib
 	
 		public void Dispose()
 		{
-			Finalize();
+			Cleanup();
 			GC.SuppressFinalize(this);
 		}
 	

@@ -105,7 +105,7 @@ namespace ATLMailerLib
         
         public void Dispose()
         {
-            Finalize();
+            Cleanup();
             GC.SuppressFinalize(this);
         }
     }

@@ -16,7 +16,7 @@ namespace foldersyncLib
 		/// <summary>
 		/// Unadvises every sink and drops the connection point.
 		/// </summary>
-		private void Finalize()
+		private void Cleanup()
 		{
 			lock (this)
 			{

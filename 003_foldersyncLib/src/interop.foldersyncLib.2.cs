@@ -174,7 +174,7 @@ namespace foldersyncLib
         // Method to clean up the connection point container object.
         public void Dispose()
         {
-            Finalize();
+            Cleanup();
             // This keeps the garbage collector from running the finalizer again after the cleanup
             // above.
             GC.SuppressFinalize(this);
