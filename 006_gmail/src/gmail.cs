@@ -188,12 +188,13 @@ namespace gmail
             // To
             message.To = new Mail_t_AddressList();
 
-            // Recipients are separated by ';'. Empty entries from a trailing ';' or ";;" are not
-            // removed and each becomes a mailbox.
+            // Recipients are separated by ';'. Spaces around them are trimmed, and empty entries,
+            // such as after a trailing ';', are left out.
             string[] lstEmails = m_to.Split(";".ToCharArray());
             for (int i = 0; i < lstEmails.Length; i++)
             {
-               message.To.Add(new Mail_t_Mailbox(null, lstEmails[i]));
+               if (lstEmails[i].Trim().Length != 0)
+                  message.To.Add(new Mail_t_Mailbox(null, lstEmails[i].Trim()));
             }
             
             // Subject
@@ -357,7 +358,8 @@ namespace gmail
                             string[] lstEmails = m_to.Split(";".ToCharArray());
                             for (int i = 0; i < lstEmails.Length; i++)
                             {
-                               smtpClient.RcptTo(lstEmails[i]);
+                               if (lstEmails[i].Trim().Length != 0)
+                                  smtpClient.RcptTo(lstEmails[i].Trim());
                             }
 
                            int mysyncstate = 0;

@@ -39,9 +39,9 @@ namespace FTPSync.Tests
 		}
 
 		[Theory]
-		[InlineData(false)]
-		[InlineData(true)]
-		public void Send_DeliversOneMessageWithPartsAndAttachmentToAllRecipients(bool tls)
+		[InlineData(false, "b@example.org;c@example.org")]
+		[InlineData(true, "b@example.org; c@example.org;")]
+		public void Send_DeliversOneMessageWithPartsAndAttachmentToAllRecipients(bool tls, string to)
 		{
 			using (var server = TestServer.Smtp(tls))
 			{
@@ -49,7 +49,7 @@ namespace FTPSync.Tests
 				File.WriteAllText(file, "attached text");
 				string output;
 				// "text=a=b" splits at the first '=' only; the quotes around the subject are stripped.
-				int code = RunGmail(out output, "from=a@example.org", "to=b@example.org;c@example.org",
+				int code = RunGmail(out output, "from=a@example.org", "to=" + to,
 					"subject=\"Grüße S\"", "text=a=b", "html=<b>H</b>", "atachment=" + file, "smtp=127.0.0.1",
 					"port=" + server.Port, "ssl=" + tls.ToString().ToLower(), "user=" + TestServer.User,
 					"password=" + TestServer.Password);
