@@ -101,6 +101,20 @@ namespace FTPSync.Tests
 		}
 
 		[Fact]
+		public void AProfileWhoseHostHasNoServerIsNotRunOnAnother()
+		{
+			using (var ftp = TestServer.Ftp())
+			{
+				Put(m_local, "a.txt", "local a");
+				string profile = TestProject.FtpProfile(m_local).Replace("127.0.0.1", "ftp.example.org");
+				CMain main = new TestProject(TestProject.FtpServer(ftp) + profile).Open();
+				main.DoProcessing();
+				Assert.Null(Get(ftp.Folder, "a.txt"));
+				main.FreeObjects();
+			}
+		}
+
+		[Fact]
 		public void NoSyncWithDelSourceFilesMovesFilesOneWay()
 		{
 			using (var ftp = TestServer.Ftp())

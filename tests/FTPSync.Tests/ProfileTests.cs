@@ -35,7 +35,7 @@ namespace FTPSync.Tests
 		public void EachProfileTypeRunsAndTheLogIsMailed()
 		{
 			string script = Path("batch.sh");
-			File.WriteAllText(script, "#!/bin/sh\necho \"batch $1 in $(pwd)\"\nexit 3\n");
+			File.WriteAllText(script, "#!/bin/sh\necho stdout-of-failed\necho \"batch $1 in $(pwd)\" >&2\nexit 3\n");
 			System.Diagnostics.Process.Start("/bin/chmod", "755 " + script).WaitForExit();
 			Directory.CreateDirectory(Path("A"));
 			Directory.CreateDirectory(Path("B/in"));
@@ -51,7 +51,8 @@ namespace FTPSync.Tests
 					+ "<CoProfile ProType=\"BATCH_FILE_PROFILE\" ExecPath=\"{0}\" Args=\"arg1\" WorkingDirectory=\"{1}\"/>"
 					+ "<CoProfile ProType=\"BACKUP_PROFILE\" ExecPath=\"{1}/missing-program\"/>"
 					+ "<CoProfile ProType=\"LOCAL_FOLDER\" Args=\"&quot;{1}/A&quot; {1}/B\"/>"
-					+ "<CoProfile ProType=\"ARCHIVE_FOLDERS\" ArchiveFolderPaths=\"{1}/data\" ArchiveFilePath=\"{1}/backup_{{$date}}_{{$time}}.zip\" ArchiveCrypted=\"true\" ArchivePassword=\"pw\"><CoMaskItem Mask=\"*.tmp\"/></CoProfile>",
+					+ "<CoProfile ProType=\"ARCHIVE_FOLDERS\" ArchiveFolderPaths=\"{1}/data\" ArchiveFilePath=\"{1}/backup_{{$date}}_{{$time}}.zip\" ArchiveCrypted=\"true\" ArchivePassword=\"pw\"><CoMaskItem Mask=\"*.tmp\"/></CoProfile>"
+					+ "<CoProfile ProType=\"ARCHIVE_FOLDERS\" ArchiveFolderPaths=\"{1}/missing\" ArchiveFilePath=\"{1}/failed.arc\"/>",
 					script, m_work);
 				var project = new TestProject(profiles + Mail(smtp, TestServer.Password, true));
 				CMain main = project.Open();
@@ -61,6 +62,7 @@ namespace FTPSync.Tests
 				string log = project.Log();
 				Assert.Contains("  exec-output", log);
 				Assert.Contains("  batch arg1 in " + m_work, log);
+				Assert.DoesNotContain("stdout-of-failed", log);
 				Assert.Contains("Application exit with code 3", log);
 				Assert.Contains("Process '" + script + "' exit with code 3", TestProject.MonitorLog(mark));
 				Assert.Contains("missing-program", log);
@@ -71,6 +73,9 @@ namespace FTPSync.Tests
 				Assert.Single(archives);
 				Assert.Matches(@"backup_\d{8}_\d{6}\.zip\.enc$", archives[0]);
 				Assert.Empty(Directory.GetFiles(m_work, "*.zip"));
+				Assert.Contains("Archive '" + Path("failed.arc") + "' creation error", log);
+				// the failed folder leaves the install folder current, for the report and the FTP log
+				Assert.Equal(project.Folder, Directory.GetCurrentDirectory());
 
 				string[] mails = smtp.Messages();
 				Assert.Single(mails);
@@ -89,6 +94,17 @@ namespace FTPSync.Tests
 				Assert.Empty(Directory.GetFiles(m_work, "backup_*"));
 				main.FreeObjects();
 			}
+		}
+
+		[Fact]
+		public void AProgramFillingTheOutputItDoesNotLogStillEnds()
+		{
+			string profile = "<CoProfile ProType=\"EXECUTABLE_PROFILE\" ExecPath=\"/bin/sh\" Args=\"-c &quot;head -c 200000 /dev/zero &gt;&amp;2; echo much-output&quot;\"/>";
+			var project = new TestProject(profile);
+			CMain main = project.Open();
+			Assert.True(System.Threading.Tasks.Task.Run(() => main.DoProcessing()).Wait(60000), "the program's run did not end");
+			Assert.Contains("  much-output", project.Log());
+			main.FreeObjects();
 		}
 
 		[Fact]

@@ -90,13 +90,33 @@ namespace FTPSync.Tests
 			Assert.True(matches(friday, "*," + time));
 			Assert.True(matches(friday, "friday," + time));
 			Assert.False(matches(friday.AddDays(1), "Friday," + time));
-			Assert.False(matches(friday.AddSeconds(1), "*," + time));
+			Assert.True(matches(friday.AddSeconds(1), "*," + time));
 			Assert.False(matches(friday.AddMinutes(1), "*," + time));
 			Assert.False(matches(friday, time));
 
 			// the timetable is off until the project turns it on
+			if (DateTime.Now.Second > 55)
+				Thread.Sleep(5000);
 			typeof(CMain).GetField("m_timeSchedulerString", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(main, "*," + DateTime.Now.ToShortTimeString());
 			Assert.False(main.MatchSchedulerTime());
+			// then its minute runs once, whichever second of it the loop's pass falls on
+			typeof(CMain).GetField("m_timeScheduler", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(main, true);
+			Assert.True(main.MatchSchedulerTime());
+			Assert.False(main.MatchSchedulerTime());
+		}
+
+		[Fact]
+		public void ALogFileThatCannotBeOpenedStopsNeitherStartNorRuns()
+		{
+			ResLib.CoResolverClass.SetTrial(false);
+			var project = new TestProject(Echo);
+			Directory.CreateDirectory(project.LogPath);
+			long mark = TestProject.MonitorMark();
+			CMain main = project.Open();
+			main.DoProcessing();
+			Assert.Contains("Service started.", TestProject.MonitorLog(mark));
+			Assert.Contains("Process '/bin/echo' exit with code 0", TestProject.MonitorLog(mark));
+			main.FreeObjects();
 		}
 	}
 }

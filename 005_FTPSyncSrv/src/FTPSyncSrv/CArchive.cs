@@ -74,9 +74,9 @@ namespace FTPSyncSrv
 		
 		public bool CreateArchive(string archivePath)
 		{
+			ZipLib.CoZip zip = new ZipLib.CoZipClass();
 			try
 			{
-				ZipLib.CoZip zip = new ZipLib.CoZipClass();
 				m_filePath = AppendDateTime(archivePath);
 				zip.OpenZip(m_filePath);
 				for(int i = 0; i < m_alMasks.Count; i++)
@@ -88,20 +88,27 @@ namespace FTPSyncSrv
 					string folderName = (string)m_alPaths[i];
 					// Entries are stored relative to the drive root: "C:\Data\Docs" is added as
 					// "Data\Docs" while the current directory is "C:\". The directory is
-					// process-wide, so it is restored after each folder.
+					// process-wide, so it is restored after each folder, also when adding it fails.
 					string driveName = Path.GetPathRoot(folderName);
 					string dirName = folderName.Substring(driveName.Length);
 					string dirSave = Directory.GetCurrentDirectory();
 
 					Directory.SetCurrentDirectory(driveName);
-					zip.AddFile(dirName);
-					Directory.SetCurrentDirectory(dirSave);
+					try
+					{
+						zip.AddFile(dirName);
+					}
+					finally
+					{
+						Directory.SetCurrentDirectory(dirSave);
+					}
 				}
 				zip.CloseZip();
 			}
 			catch(Exception ex)
 			{
 				m_log.WriteLine(ex.Message);
+				zip.CloseZip();
 				return false;
 			}
 			return true;

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.ComponentModel;
+using System.Threading.Tasks;
 namespace FTPSyncSrv
 {
 	public class CExec
@@ -90,6 +91,7 @@ namespace FTPSyncSrv
 				if (!retCode)
 				{
 					m_log.WriteLine("Error while execution");
+					m_dts = false;
 					return false;
 				}
 				if (exitcode != 0)
@@ -171,11 +173,12 @@ namespace FTPSyncSrv
 					retCode = true;
 				}
 							
-				// Example: the default 180 seconds gives 180000 ms. ReadPipe reads each redirected
-				// stream until the child closes it, so the timed wait starts only after that.
+				// Example: the default 180 seconds gives 180000 ms. Both redirected streams are read
+				// in the background from the start, so the child never blocks on a full pipe and the
+				// timed wait covers the whole run.
 				int msecTimeout = m_timeout*1000; //seconds to msec				
-				//Workaround - read the log before the end of execution
-				ReadPipe(myProcess, exitCode);
+				Task<string> output = m_dts ? null : myProcess.StandardOutput.ReadToEndAsync();
+				Task<string> error = m_dts ? null : myProcess.StandardError.ReadToEndAsync();
 				myProcess.WaitForExit(msecTimeout); 
 				// On timeout the process is killed, exitCode becomes -1 and false is returned.
 				if(!(myProcess.HasExited))
@@ -189,6 +192,11 @@ namespace FTPSyncSrv
 					return retCode;
 				}
 				exitCode = myProcess.ExitCode;
+				//The log is read once the exit code is known
+				if(!m_dts)
+				{
+					ReadPipe(new StringReader(output.Result), new StringReader(error.Result), exitCode);
+				}
 				string rc = string.Format("Application exit with code {0}", exitCode);
 				m_log.WriteLine(rc);
 				myProcess.Close();
@@ -210,6 +218,10 @@ namespace FTPSyncSrv
 				}
 				retCode = false;
 			}
+			finally
+			{
+				myProcess.Close();
+			}
 			m_script = false;
 			return retCode;
 		}
@@ -218,17 +230,17 @@ namespace FTPSyncSrv
 		/// For scripts, stderr is logged first, then stdout. Other non-DTS runs log stdout when
 		/// exitCode is 0 and stderr otherwise.
 		/// </summary>
-		void ReadPipe(Process myProcess, int exitCode)
+		void ReadPipe(TextReader standardOutput, TextReader standardError, int exitCode)
 		{
 			string line = "";
 			if(m_script)
 			{
-				while ((line = myProcess.StandardError.ReadLine()) != null) 
+				while ((line = standardError.ReadLine()) != null) 
 				{
 					m_log.WriteLine(line);
 				}			
 				line = "";
-				while ((line = myProcess.StandardOutput.ReadLine()) != null) 
+				while ((line = standardOutput.ReadLine()) != null) 
 				{
 					m_log.WriteLine(line);
 				}
@@ -239,7 +251,7 @@ namespace FTPSyncSrv
 				if (exitCode == 0)
 				{
                     //Successfully completed
-					while ((line = myProcess.StandardOutput.ReadLine()) != null) 
+					while ((line = standardOutput.ReadLine()) != null) 
 					{
 						m_log.WriteLine(line);
 					}
@@ -248,7 +260,7 @@ namespace FTPSyncSrv
 				{
 					//Failed
 					line = "";
-					while ((line = myProcess.StandardError.ReadLine()) != null) 
+					while ((line = standardError.ReadLine()) != null) 
 					{
 						m_log.WriteLine(line);
 					}

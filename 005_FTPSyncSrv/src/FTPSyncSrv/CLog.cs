@@ -89,8 +89,9 @@ namespace FTPSyncSrv
 		// записывает строку в журнальный файл
 		private void WriteLog(string s)
 		{	
-			// Both the global switch and the file report switch must be on.
-			if( m_doc.LogEnabled && m_log.Enabled )
+			// Both the global switch and the file report switch must be on, and the file open; a
+			// file that could not be opened leaves only the mail text.
+			if( m_doc.LogEnabled && m_wr != null && m_log.Enabled )
 			{
 				string str = DateTime.Now.ToString() + "  ";
 				m_wr.WriteLine(str + s);
@@ -203,9 +204,10 @@ namespace FTPSyncSrv
                     {
                     }
                     // The writer is reopened only if one existed before; a writer that failed in
-                    // the constructor stays null.
+                    // the constructor stays null, and so does one that fails to reopen.
                     if (m_wr != null)
                     {
+                        m_wr = null;
                         m_wr = new StreamWriter(logPath, true, Encoding.Default);
                     }
                     // This is reported even when the move was skipped or failed, so cleanup still

@@ -21,6 +21,7 @@ namespace FTPSyncSrv
 		private short				m_interval = 10;
 		private bool				m_timeScheduler = false;
 		private string				m_timeSchedulerString = "";
+		private DateTime			m_timeSchedulerMinute = DateTime.MinValue;
 		private CLog				m_log;
 		private string				m_docPath = "";
 		private CActions			m_actions = null;
@@ -230,13 +231,20 @@ namespace FTPSyncSrv
 			if (m_timeSchedulerString.Length == 0)
 				return false;
 			DateTime now = DateTime.Now;
+			// A minute that matched is not matched again by the loop's later passes through it.
+			DateTime minute = now.Date.AddHours(now.Hour).AddMinutes(now.Minute);
+			if (minute == m_timeSchedulerMinute)
+				return false;
 			string[] arrayOfTimes = m_timeSchedulerString.Split(" ".ToCharArray());
 			for(int i = 0; i < arrayOfTimes.Length; i++)
 			{
 				if (arrayOfTimes[i].Length != 0)
 				{
 					if (MatchTimeMask(now, arrayOfTimes[i]))
+					{
+						m_timeSchedulerMinute = minute;
 						return true;
+					}
 				}
 			}
 			return false;
@@ -245,10 +253,8 @@ namespace FTPSyncSrv
 
 		private bool MatchTimeMask(DateTime now, string strTimeMask)
 		{
-			// Matches only during second 0; with the loop polling about once a second, a mask
-			// normally fires once per minute.
-			if (now.Second != 0)
-				return false;
+			// Matches during any second of the minute, since the loop's passes take a little over
+			// a second each and may skip second 0; MatchSchedulerTime fires a minute once.
 			string[] arrayTimes = strTimeMask.Split(",".ToCharArray());
 			if (arrayTimes.Length == 2)
 			{
@@ -561,7 +567,7 @@ namespace FTPSyncSrv
 					// source.
 					if (ext.ToLower() == ".enc")
 					{
-						tmpPath = archivePath.Replace(ext, ".dec");
+						tmpPath = Path.ChangeExtension(archivePath, ".dec");
 					}
 					else
 					{
@@ -570,7 +576,7 @@ namespace FTPSyncSrv
 					bSuccessfull = arch.Decrypt(archivePath, tmpPath);
 					if (bSuccessfull)
 					{
-						archivePath = tmpPath.Replace(".dec", "");
+						archivePath = tmpPath.Substring(0, tmpPath.Length - ".dec".Length);
 						File.Move(tmpPath, archivePath);
 						strMsg = String.Format(@"Archive '{0}' was decrypted successfully", archivePath);
 					}
@@ -616,7 +622,7 @@ namespace FTPSyncSrv
 		}
 
 		/// <summary>
-		/// Returns the server whose Host is the name.
+		/// Returns the server whose Host is the name, or null when there is none.
 		/// </summary>
 		private CfgLib.CoServer FindServerByName(string name)
 		{
@@ -626,9 +632,9 @@ namespace FTPSyncSrv
 				srv = m_doc.GetServer(i);
 				string strSrvHost = srv.Host;
 				if (strSrvHost == name)
-					break;
+					return srv;
 			}
-			return srv;
+			return null;
 		}
 
 		public bool OpenFTP(CfgLib.CoProfile profile)
@@ -892,7 +898,10 @@ namespace FTPSyncSrv
 							executionCounter++;
 							main.DoProcessing();
 						}
-						catch(Exception) {}
+						catch(Exception e)
+						{
+							LogSystemError("DoProcessing: " + e.Message);
+						}
 						// Skips the counter increment so the interval count stays where it was.
 						continue;
 					}
