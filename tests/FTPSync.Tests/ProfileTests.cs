@@ -102,7 +102,9 @@ namespace FTPSync.Tests
 			string profile = "<CoProfile ProType=\"EXECUTABLE_PROFILE\" ExecPath=\"/bin/sh\" Args=\"-c &quot;head -c 200000 /dev/zero &gt;&amp;2; echo much-output&quot;\"/>";
 			var project = new TestProject(profile);
 			CMain main = project.Open();
-			Assert.True(System.Threading.Tasks.Task.Run(() => main.DoProcessing()).Wait(60000), "the program's run did not end");
+			var run = new System.Threading.Thread(main.DoProcessing);
+			run.Start();
+			Assert.True(run.Join(60000), "the program's run did not end");
 			Assert.Contains("  much-output", project.Log());
 			main.FreeObjects();
 		}

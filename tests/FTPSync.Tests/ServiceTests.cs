@@ -79,7 +79,7 @@ namespace FTPSync.Tests
 		}
 
 		[Fact]
-		public void TimetableMasksMatchDayAndTimeAtSecondZero()
+		public void TimetableMasksMatchDayAndTimeOnceAMinute()
 		{
 			CMain main = new CMain();
 			MethodInfo match = typeof(CMain).GetMethod("MatchTimeMask", BindingFlags.NonPublic | BindingFlags.Instance);
