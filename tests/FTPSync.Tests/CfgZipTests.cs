@@ -13,7 +13,7 @@ namespace FTPSync.Tests
 	{
 		private static string SamplePath([CallerFilePath] string me = "")
 		{
-			return Path.Combine(Path.GetDirectoryName(me), "..", "..", "005_FTPSyncSrv", "project.xml");
+			return Path.Combine(Path.GetDirectoryName(me), "..", "..", "FTPSyncSrv", "project.xml");
 		}
 
 		[Fact]

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace FTPSync.Tests
 {
-	/// <summary>The gmail tool (006_gmail) over the LumiSoft.Net stand-in, against the SMTP stand-in.</summary>
+	/// <summary>The gmail tool over the LumiSoft.Net stand-in, against the SMTP stand-in.</summary>
 	public class GmailTests
 	{
 		// Runs gmail.exe under mono; returns the exit code and sets output to what it printed.
