@@ -28,9 +28,9 @@ namespace foldersyncLib
         /// Called by the component for each log message; with no delegate attached the message is
         /// dropped rather than raising.
         /// </summary>
-        public void Log(string a)
+        public void Log(string strMsg)
         {
-            if (m_LogDelegate != null) { m_LogDelegate(a); return; }
+            if (m_LogDelegate != null) { m_LogDelegate(strMsg); return; }
         }
 
         internal _ICoFolderEvents_SinkHelper()
@@ -44,8 +44,8 @@ namespace foldersyncLib
     /// ComSourceInterfaces names the event interface; the string is double-null terminated as the
     /// attribute requires for its list of names.
     /// </summary>
-    [global::System.Runtime.InteropServices.TypeLibType((short)2)]
-    [global::System.Runtime.InteropServices.ClassInterface((short)0)]
+    [global::System.Runtime.InteropServices.TypeLibType(global::System.Runtime.InteropServices.TypeLibTypeFlags.FCanCreate)]
+    [global::System.Runtime.InteropServices.ClassInterface(global::System.Runtime.InteropServices.ClassInterfaceType.None)]
     [global::System.Runtime.InteropServices.ComSourceInterfaces("foldersyncLib._ICoFolderEvents\0\0")]
     [global::System.Runtime.InteropServices.Guid("3B1821CC-0DBC-4F78-9E6B-6177D88E6CEF")]
     public class CoFolderClass : foldersyncLib.ICoFolder, foldersyncLib.CoFolder, foldersyncLib._ICoFolderEvents_Event
@@ -162,7 +162,7 @@ namespace foldersyncLib
     }
 
     [global::System.Runtime.InteropServices.ComEventInterface(typeof(foldersyncLib._ICoFolderEvents), typeof(foldersyncLib._ICoFolderEvents_EventProvider))]
-    [global::System.Runtime.InteropServices.TypeLibType((short)16)]
+    [global::System.Runtime.InteropServices.TypeLibType(global::System.Runtime.InteropServices.TypeLibTypeFlags.FHidden)]
     [global::System.Runtime.InteropServices.ComVisible(false)]
     public interface _ICoFolderEvents_Event
     {
@@ -171,7 +171,7 @@ namespace foldersyncLib
 
     [global::System.Runtime.InteropServices.ComImport]
     [global::System.Runtime.InteropServices.Guid("E5D700C5-0181-458C-85BC-9BBBD0C0FBDB")]
-    [global::System.Runtime.InteropServices.InterfaceType((short)1)]
+    [global::System.Runtime.InteropServices.InterfaceType(global::System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIUnknown)]
     public interface ICoFolder
     {
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
@@ -179,12 +179,12 @@ namespace foldersyncLib
     }
 
     /// <summary>
-    /// InterfaceType 2 makes this a dispatch-only interface, so Log is invoked by DispId 1 and that
+    /// InterfaceIsIDispatch makes this a dispatch-only interface, so Log is invoked by DispId 1 and that
     /// id must match the component's.
     /// </summary>
     [global::System.Runtime.InteropServices.ComImport]
-    [global::System.Runtime.InteropServices.TypeLibType((short)4096)]
-    [global::System.Runtime.InteropServices.InterfaceType((short)2)]
+    [global::System.Runtime.InteropServices.TypeLibType(global::System.Runtime.InteropServices.TypeLibTypeFlags.FDispatchable)]
+    [global::System.Runtime.InteropServices.InterfaceType(global::System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIDispatch)]
     [global::System.Runtime.InteropServices.Guid("15AE15E3-CA5A-4C93-A47D-FC7A9CC52E8D")]
     public interface _ICoFolderEvents
     {
