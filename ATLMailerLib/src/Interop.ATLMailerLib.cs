@@ -40,10 +40,8 @@ namespace ATLMailerLib
 
         void Init()
         {
-            System.Runtime.InteropServices.ComTypes.IConnectionPoint tempConnectionPoint = null;
-            Guid tmpGuid = new Guid(new byte[]{0x78, 0x87, 0xD0, 0x52, 0xBC, 0x2D, 0xC2, 0x4D, 0x8E, 0xE8, 0x44, 0x6D, 0xD1, 0x0C, 0x84, 0x2D});
-            m_ConnectionPointContainer.FindConnectionPoint(ref tmpGuid, out tempConnectionPoint);
-            m_ConnectionPoint = (System.Runtime.InteropServices.ComTypes.IConnectionPoint) tempConnectionPoint;
+            Guid tmpGuid = typeof(_ICoMailerEvents).GUID;
+            m_ConnectionPointContainer.FindConnectionPoint(ref tmpGuid, out m_ConnectionPoint);
             m_aEventSinkHelpers = new System.Collections.ArrayList();
         }
 

@@ -28,31 +28,8 @@ namespace FTPSLib
 	
 		private void Init()
 		{
-			System.Runtime.InteropServices.ComTypes.IConnectionPoint oConnectionPoint = null;
-			Guid guidInterface = new Guid
-			(
-				new byte[]
-				{
-					46,
-					158,
-					113,
-					32,
-					57,
-					167,
-					71,
-					75,
-					181,
-					41,
-					22,
-					43,
-					111,
-					89,
-					113,
-					135
-				}
-			);
-			m_ConnectionPointContainer.FindConnectionPoint(ref guidInterface, out oConnectionPoint);
-			m_ConnectionPoint = (System.Runtime.InteropServices.ComTypes.IConnectionPoint)oConnectionPoint;
+			Guid guidInterface = typeof(_ICoSimpleEvents).GUID;
+			m_ConnectionPointContainer.FindConnectionPoint(ref guidInterface, out m_ConnectionPoint);
 			m_aEventSinkHelpers = new System.Collections.ArrayList();
 		}
 	

@@ -36,11 +36,9 @@ namespace FtpSyncMonitorLib {
         private ArrayList m_aEventSinkHelpers;
         private IConnectionPoint m_ConnectionPoint;
         private void Init() {
-            IConnectionPoint pCP = null;
             // Identifies the outgoing interface whose connection point this provider attaches to.
-            Guid g = new Guid(new byte[]{197, 115, 198, 228, 113, 216, 62, 74, 171, 201, 227, 115, 215, 183, 142, 87});
-            m_ConnectionPointContainer.FindConnectionPoint(ref g, out pCP);
-            m_ConnectionPoint = (IConnectionPoint) pCP;
+            Guid g = typeof(_ICoMonitorEvents).GUID;
+            m_ConnectionPointContainer.FindConnectionPoint(ref g, out m_ConnectionPoint);
             m_aEventSinkHelpers = new ArrayList();
         }
         public event _ICoMonitorEvents_OnLogEventHandler OnLog {

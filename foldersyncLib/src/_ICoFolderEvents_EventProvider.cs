@@ -26,20 +26,15 @@ namespace foldersyncLib
         {
             // Runs only under the lock in add_Log while m_ConnectionPoint is null. It replaces the
             // sink list with a new empty one.
-            IConnectionPoint tmpConnectionPoint = null;
 
             // Get the _ICoFolderEvents sink interface IID.
-            Guid _ICoFolderEventsGuid = new Guid(
-                "15AE15E3-CA5A-4C93-A47D-FC7A9CC52E8D");
+            Guid _ICoFolderEventsGuid = typeof(_ICoFolderEvents).GUID;
 
             // Find the connection point object implemented by the connectable
-            // object and the sink interface.
-            m_ConnectionPointContainer.FindConnectionPoint(
-                ref _ICoFolderEventsGuid, out tmpConnectionPoint);
-
-            // Store the connectionPoint object to use in future calls to
+            // object and the sink interface, and store it to use in future calls to
             // Advise and Unadvise.
-            m_ConnectionPoint = (IConnectionPoint) tmpConnectionPoint;
+            m_ConnectionPointContainer.FindConnectionPoint(
+                ref _ICoFolderEventsGuid, out m_ConnectionPoint);
 
             // Create storage for the Advise sinks.
             m_aEventSinkHelpers = new ArrayList();
