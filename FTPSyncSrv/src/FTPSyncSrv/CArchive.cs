@@ -58,17 +58,17 @@ namespace FTPSyncSrv
 		protected string AppendDateTime(string archPath)
 		{
 			DateTime now = DateTime.Now;
-			string strTime;
+			string strDate;
 			if (System.Globalization.CultureInfo.CurrentCulture.Name == "en-US")
-				strTime = String.Format(@"{0,2}{1,2}{2}", now.Month, now.Day, now.Year);
+				strDate = String.Format(@"{0,2}{1,2}{2}", now.Month, now.Day, now.Year);
 			else
-				strTime = String.Format(@"{0,2}{1,2}{2}", now.Day, now.Month, now.Year);
+				strDate = String.Format(@"{0,2}{1,2}{2}", now.Day, now.Month, now.Year);
 
-			strTime = strTime.Replace(' ', '0');
-			string strDate = String.Format(@"{0,2}{1,2}{2,2}", now.Hour, now.Minute, now.Second);
 			strDate = strDate.Replace(' ', '0');
-			archPath = archPath.Replace("{$date}", strTime);
-			archPath = archPath.Replace("{$time}", strDate);
+			string strTime = String.Format(@"{0,2}{1,2}{2,2}", now.Hour, now.Minute, now.Second);
+			strTime = strTime.Replace(' ', '0');
+			archPath = archPath.Replace("{$date}", strDate);
+			archPath = archPath.Replace("{$time}", strTime);
 			return archPath;
 		}
 		

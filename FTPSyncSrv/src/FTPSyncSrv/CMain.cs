@@ -258,10 +258,10 @@ namespace FTPSyncSrv
 			string[] arrayTimes = strTimeMask.Split(",".ToCharArray());
 			if (arrayTimes.Length == 2)
 			{
-				string another = now.ToShortTimeString();
-				if (arrayTimes[0] == "*" && arrayTimes[1] == another)
+				string shortTime = now.ToShortTimeString();
+				if (arrayTimes[0] == "*" && arrayTimes[1] == shortTime)
 					return true;
-				if (String.Compare(arrayTimes[0], now.DayOfWeek.ToString(), true) == 0 && arrayTimes[1] == another)
+				if (String.Compare(arrayTimes[0], now.DayOfWeek.ToString(), true) == 0 && arrayTimes[1] == shortTime)
 					return true;
 			}
 			return false;

@@ -143,41 +143,41 @@ namespace FTPSyncSrv {
         }
         private void  ListR_FTP()
         {
-            String f;
+            String ftpFolder;
             ArrayList dirs;
 
             dirs = new ArrayList();
-            f = m_ftp.pwd();
+            ftpFolder = m_ftp.pwd();
             m_ftp.list("-a");
             for (int i = 0; i < m_ftp.Count; i++)
             {
-                bool b;
-                String ky;
+                bool notDots;
+                String ftpItemPath;
                 FileData data;
 
                 data = new FileData(m_ftp.GetAt(i));
-                ky = f + "/" + data.m_fileName;
+                ftpItemPath = ftpFolder + "/" + data.m_fileName;
                 // "." and ".." are skipped both as items and as subfolders; entering them would
                 // loop forever.
-                b = ! (data.m_fileName == ".."  || data.m_fileName == ".");
+                notDots = ! (data.m_fileName == ".."  || data.m_fileName == ".");
                 if (data.m_dir) {
-                    if (b) {
+                    if (notDots) {
                         CFtpDir dir = new CFtpDir();
                         dir.m_name = data.m_fileName;
                         // When pwd returns "/", the joined path starts "//", e.g. "//pub" becomes
                         // "/pub".
-                        dir.m_path = ky.Replace("//", "/");
+                        dir.m_path = ftpItemPath.Replace("//", "/");
                         dirs.Add(dir);
                     }
                 }
-                if (b) {
+                if (notDots) {
                     // Sizes of Int32.MaxValue or more go as a decimal string, e.g. a 3 GB file is
                     // passed as "3221225472".
                     if (Int32.MaxValue > data.m_length) {
-                        m_resolver.AddNewFtpItem1(ky, data.m_dt, (int)data.m_length);
+                        m_resolver.AddNewFtpItem1(ftpItemPath, data.m_dt, (int)data.m_length);
                     }
                     else {
-                        m_resolver.AddNewFtpItem2(ky, data.m_dt, data.m_length.ToString());
+                        m_resolver.AddNewFtpItem2(ftpItemPath, data.m_dt, data.m_length.ToString());
                     }
                     if (data.m_dir) {
                         m_resolver.MarkFtpItemAsDir();
