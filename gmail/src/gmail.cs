@@ -333,12 +333,11 @@ namespace gmail
 
                             foreach (string a in m_attachments)
                             {
-                                string sAttachment = a;
-                                if (File.Exists(sAttachment))
+                                if (File.Exists(a))
                                 {
                                     // Missing attachment files are dropped silently and the
                                     // message is sent without them.
-                                    mailer.Attachments.Add(sAttachment);
+                                    mailer.Attachments.Add(a);
                                 }
                             }
 

@@ -37,11 +37,11 @@ namespace FTPSyncSrv
 
             if (match)
             {
-                strMsg = String.Format("Folder synchronization success");
+                strMsg = "Folder synchronization success";
             }
             else
             {
-                strMsg = String.Format("Folder synchronization error");
+                strMsg = "Folder synchronization error";
             }
             LogMon(strMsg);
 

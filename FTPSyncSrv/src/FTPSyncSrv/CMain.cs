@@ -630,8 +630,7 @@ namespace FTPSyncSrv
 			for(short i = 0; i < m_doc.CountServers; i++)
 			{
 				srv = m_doc.GetServer(i);
-				string strSrvHost = srv.Host;
-				if (strSrvHost == name)
+				if (srv.Host == name)
 					return srv;
 			}
 			return null;
@@ -650,9 +649,9 @@ namespace FTPSyncSrv
 				if (m_doc.FtpTimeOut < 20)
 					m_ftp.FTP.TimeOut = 20;
 				else
-					m_ftp.FTP.TimeOut = (int)m_doc.FtpTimeOut;
+					m_ftp.FTP.TimeOut = m_doc.FtpTimeOut;
 				// Relies on both enums using the same numeric values.
-				m_ftp.FTP.ftpmode = (FTPSLib.ftpmode)((short)(clSrv.FtpMode));
+				m_ftp.FTP.ftpmode = (FTPSLib.ftpmode)clSrv.FtpMode;
 				m_ftp.FTP.login(clSrv.User, clSrv.Password);
 			}
 			catch(Exception ex)
@@ -783,7 +782,7 @@ namespace FTPSyncSrv
 			{
 				CMonitor monitor = new CMonitor();
 				monitor.Open();
-				string strMsg = String.Format(@"{0}", "Start synchronization: " + strProfileName);
+				string strMsg = "Start synchronization: " + strProfileName;
 				ShowMonitorMsg(monitor, strMsg, FtpSyncMonitorLib.FTPSYNC.FTPSYNC_WORK);
 				monitor.Close();
 				monitor = null;
