@@ -129,12 +129,11 @@ namespace FTPSyncSrv
 			// to log.
 			if(m_script)
 			{
-				string quota = " ";
 				if(exePath.IndexOf(" ") != -1)
 				{   //path contains spaces, must be quoted
 					exePath = "\"" + exePath + "\"";
 				}
-				cmdArgs = exePath + quota + cmdArgs; 
+				cmdArgs = exePath + " " + cmdArgs; 
 				exePath = "cscript.exe"; //WSCRIPT.EXE; CSCRIPT.EXE; 
 			}
 		}
