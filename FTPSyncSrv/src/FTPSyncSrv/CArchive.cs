@@ -1,7 +1,6 @@
 using System;
 using ZipLib;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Collections;
 
 namespace FTPSyncSrv

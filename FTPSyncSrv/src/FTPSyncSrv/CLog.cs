@@ -3,7 +3,6 @@ using System.IO;
 using System.Diagnostics;
 using CfgLib;
 using System.Text;
-using System.Runtime.InteropServices;
 using ATLMailerLib;
 
 namespace FTPSyncSrv

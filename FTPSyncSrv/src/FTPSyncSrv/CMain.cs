@@ -4,7 +4,6 @@ using System.ServiceProcess;
 using System.Threading;
 using System.Diagnostics;
 using System.IO;
-using System.Runtime.InteropServices;
 
 namespace FTPSyncSrv
 {
