@@ -214,9 +214,9 @@ namespace gmail
 
                 // create first entity             multipart/alternative         
                 MIME_Entity entity_alternative = new MIME_Entity();
-                MIME_h_ContentType contentType_related = new MIME_h_ContentType(MIME_MediaTypes.Multipart.alternative);
-                contentType_related.Param_Boundary = Guid.NewGuid().ToString().Replace('-', '.');
-                MIME_b_MultipartAlternative multipart_alternative = new MIME_b_MultipartAlternative(contentType_related);
+                MIME_h_ContentType contentType_alternative = new MIME_h_ContentType(MIME_MediaTypes.Multipart.alternative);
+                contentType_alternative.Param_Boundary = Guid.NewGuid().ToString().Replace('-', '.');
+                MIME_b_MultipartAlternative multipart_alternative = new MIME_b_MultipartAlternative(contentType_alternative);
                 entity_alternative.Body = multipart_alternative;
                 multipartMixed.BodyParts.Add(entity_alternative);
 
